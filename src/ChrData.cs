@@ -1,0 +1,370 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Collections.Generic;
+
+namespace JGChrData {
+    /// <summary>
+    /// Handles reading and writing of character data files
+    /// </summary>
+    public class ChrData {
+        bool read;
+        string path;
+        DateTime ftime;
+
+        byte sex;
+        string lname; //姓
+        public byte[] lnameRaw;
+        string fname; //名
+        public byte[] fnameRaw;
+
+        byte[] mainPng;
+        byte[] header;
+        byte[] chrData;
+        byte[] subPng;
+        byte[] tail;
+
+        public string Path {
+            get { return path; }
+            set { path = value; }
+        }
+
+        public DateTime FTime {
+            get { return ftime; }
+        }
+
+        public byte Sex {
+            get { return sex; }
+            set { sex = value; }
+        }
+
+        public string LName {
+            get {
+                LoadData();
+                return lname;
+            }
+            set { lname = value; }
+        }
+
+        public string FName {
+            get {
+                LoadData();
+                return fname;
+            }
+            set { fname = value; }
+        }
+
+        public string FullName {
+            get {
+                LoadData();
+                return lname + fname;
+            }
+        }
+
+        public byte[] MainPng {
+            get {
+                LoadData();
+                return mainPng;
+            }
+        }
+
+        public byte[] SubPng {
+            get {
+                LoadData();
+                return subPng;
+            }
+        }
+
+        public byte[] Data {
+            get {
+                LoadData();
+                return chrData;
+            }
+        }
+
+        // Accessors for character traits
+        public string Persona {
+            get {
+                string[] stls = { "ŠÃ", "‰ä", "\u008F¨", "‰õ", "\u008Fƒ", "ˆÃ", "”P", "™R", "ŠÉ", "‰°", "–}", "\u008Dr", "Šy", "—¥", "àÎ", "\u0090Ã", "‰¸", "•\u0090", "Žo", "\u008Dc", "—í", "“î", "‘u", "‰s", "‹\u00A0", "—â" };
+                LoadData();
+                return stls[chrData[0]];
+            }
+        }
+        public string Bust {
+            get {
+                string[] stls = { "•n“û", "•\u0081“û", "‹\u0090“û" };
+                LoadData();
+                return stls[chrData[3]];
+            }
+        }
+        public string Virgin {
+            get {
+                string ret = "";
+                LoadData();
+                if (chrData[7] != 0) ret += "”ñ";
+                ret += sex == 0 ? "“¶’å" : "\u008Fˆ\u008F—";
+                return ret;
+            }
+        }
+
+        public string Club {
+            get {
+                string[] stls = { "–ì‹…•”", "Œ•“¹•”", "\u0090…‰j•”", "—¤\u008Fã•”", "ƒoƒŒ\u0081[•”", "ƒeƒjƒX•”" };
+                LoadData();
+                return stls[chrData[8]];
+            }
+        }
+
+        public string Target {
+            get {
+                string[] stls = { "ˆÙ\u0090«ˆ¤", "“¯\u0090«ˆ¤", "—¼\u0090«ˆ¤" };
+                LoadData();
+                return stls[chrData[49]];
+            }
+        }
+
+        public string Offense {
+            get {
+                string[] ictl = { "‘e––", "”÷–\u00AD", "\u0090l•À", "–¼Ší", "‹É\u008Fã" };
+                LoadData();
+                return ictl[chrData[51]];
+            }
+        }
+
+        public string Defense {
+            get {
+                string[] dctl = { "•sŠ´", "“ÝŠ´", "\u0090l•À", "—ÇŠ´", "•qŠ´" };
+                LoadData();
+                return dctl[chrData[50]];
+            }
+        }
+
+        public string Initiative {
+            get {
+                string[] imtl = { "‹\u009DŠy", "Š½Šy", "•½‹Ï", "•òŽd", "Œ£\u0090g" };
+                LoadData();
+                return imtl[chrData[52]];
+            }
+        }
+
+        public string Chasity {
+            get {
+                string[] s = { "’á‚¢", "’á‚ß", "•\u0081’Ê", "\u008D‚‚ß", "\u008D‚‚¢" };
+                LoadData();
+                return s[chrData[53]];
+            }
+        }
+        public string Sociability {
+            get {
+                string[] s = { "’á‚¢", "’á‚ß", "•\u0081’Ê", "\u008D‚‚ß", "\u008D‚‚¢" };
+                LoadData();
+                return s[chrData[54]];
+            }
+        }
+        public string Subcon {
+            get {
+                string[] s = { "ƒ|ƒWƒeƒBƒu", "\u008FÆ‚ê‰®", "‚â‚«‚à‚¿", "“{‚è‚Á‚Û‚¢", "ƒlƒKƒeƒBƒu", "ƒ}ƒCƒy\u0081[ƒX", "ƒGƒbƒ`", "\u0090^–Ê–Ú", "—â\u0090Ã", "\u0090S‚ÌˆÅ" };
+                var slist = new List<string>();
+                LoadData();
+                for (int i = 0; i < s.Length; i++) {
+                    if (chrData[55 + i] != 0) {
+                        slist.Add(s[i]);
+                    }
+                }
+                return String.Join("/", slist.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// Stores the path; the file is read on first access
+        /// </summary>
+        public ChrData(string path) {
+            this.path = path;
+            read = false;
+        }
+
+        /// <summary>
+        /// Direct access to character data
+        /// </summary>
+        public void SetData(ushort index, byte value) {
+            chrData[index] = value;
+        }
+
+        /// <summary>
+        /// Writes modified data to existing file
+        /// </summary>
+        public bool Save() {
+            byte[] result = new byte[mainPng.Length
+                            + header.Length
+                            + 1 // sex
+                            + 260 * 2 // name
+                            + chrData.Length
+                            + subPng.Length
+                            + tail.Length
+                            ];
+
+            int pos = 0;
+            Array.Copy(mainPng, 0, result, pos, mainPng.Length); pos += mainPng.Length;
+            Array.Copy(header, 0, result, pos, header.Length); pos += header.Length;
+            result[pos++] = sex;
+
+            Array.Copy(CryptString(lname, 260), 0, result, pos, 260); pos += 260;
+            Array.Copy(CryptString(fname, 260), 0, result, pos, 260); pos += 260;
+
+            Array.Copy(chrData, 0, result, pos, chrData.Length); pos += chrData.Length;
+            Array.Copy(subPng, 0, result, pos, subPng.Length); pos += subPng.Length;
+            Array.Copy(tail, 0, result, pos, tail.Length); pos += tail.Length;
+
+            // Save old version
+            if (File.Exists(path)) {
+                for (int i = 0; i < 1000; i++) {
+                    string bakfile = path + "." + i.ToString("d3");
+                    if (!File.Exists(bakfile)) {
+                        File.Move(path, bakfile);
+                        break;
+                    }
+                }
+            }
+
+            try {
+                File.WriteAllBytes(path, result);
+            } catch (Exception ex) {
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Load and parse data file, if necessary. Sets flag to prevent subsequent loads.
+        /// </summary>
+        private void LoadData() {
+            if (read == true) {
+                // no-op
+                return;
+            }
+
+            if (!File.Exists(path)) { // Sanity check
+                throw new FileNotFoundException("‚»‚ñ‚Èƒtƒ@ƒCƒ‹‚È‚¢‚æ", path);
+            } else {
+                ftime = File.GetLastWriteTime(path);
+            }
+            var all = File.ReadAllBytes(path);
+
+            int pos;
+            pos = ExtractPng(all, 0, out mainPng);
+            pos = ParseData(all, pos);
+            pos = ExtractPng(all, pos, out subPng);
+            tail = new byte[all.Length - pos];
+            Array.Copy(all, pos, tail, 0, all.Length - pos);
+            read = true;
+        }
+
+        /// <summary>
+        /// Splits raw .chr data into header, sex, names and char data
+        /// </summary>
+        private int ParseData(byte[] src, int pos) {
+            header = new byte[20];
+            Array.Copy(src, pos, header, 0, 20); pos += 20 - 4;
+
+            pos += 4;
+
+            sex = src[pos++];
+
+            lnameRaw = DecryptString(src, pos, 260, out lname); pos += 260;
+            fnameRaw = DecryptString(src, pos, 260, out fname); pos += 260;
+
+            chrData = new byte[317];
+            Array.Copy(src, pos, chrData, 0, 317); pos += 317;
+
+            return pos;
+        }
+
+        private static byte[] CryptString(string str, int len) {
+            byte[] ret = new byte[len];
+            byte[] unenc = Encoding.GetEncoding(932).GetBytes(str);
+            for (int i = 0; i < len; i++) {
+                if (i < unenc.Length) {
+                    ret[i] = (byte)~(unenc[i]);
+                } else {
+                    ret[i] = 0xff;
+                }
+            }
+            return ret;
+        }
+
+        private static byte[] DecryptString(byte[] src, int start, int len, out string result) {
+            byte[] raw = new byte[len];
+            byte[] enc = new byte[len];
+            bool end = true;
+            for (int i = 0; i < len; i++) {
+                enc[i] = src[start + i];
+                if (end) {
+                    raw[i] = (byte)(~src[start + i]);
+                    if (raw[i] == 0) {
+                        len = i;
+                        end = false;
+                    }
+                }
+            }
+
+            result = (Encoding.GetEncoding(932)).GetString(raw, 0, len);
+            return enc;
+        }
+
+        private static int ExtractPng(byte[] src, int start, out byte[] png) {
+            var pos = start;
+            var h = new byte[8];
+            // len - signature
+            Array.Copy(src, pos, h, 0, 8);
+            if (!ArrayEquals(h, new byte[]{0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 8)) {
+                throw new ApplicationException("ƒf\u0081[ƒ^‚¨‚©‚µ‚¢‚æ\u0081I");
+            }
+            pos += 8;
+
+            while (pos < src.Length) {
+                if (src.Length - pos < 8) {
+                    throw new ApplicationException("ƒf\u0081[ƒ^‚¨‚©‚µ‚¢‚æ\u0081I");
+                }
+                var len = src[pos] * 0x1000000 + src[pos + 1] * 0x010000 + src[pos + 2] * 0x0100 + src[pos + 3];
+                pos += 4;
+                var id = new byte[4];
+                // id - chunk type
+                Array.Copy(src, pos, id, 0, 4); pos += 4;
+                if (len < 0 || len > src.Length - pos - 4) {
+                    throw new ApplicationException("ƒf\u0081[ƒ^‚¨‚©‚µ‚¢‚æ\u0081I");
+                }
+                // data - chunk data
+                pos += len;
+                // crc - error check
+                pos += 4;
+
+                if (ArrayEquals(id, new byte[] { 0x49, 0x45, 0x4e, 0x44 }, 4)) {
+                    // IEND chunk
+                    break;
+                }
+            }
+
+            png = new byte[pos - start];
+            Array.Copy(src, start, png, 0, pos - start);
+
+            return pos;
+        }
+
+        private static bool ArrayEquals(System.Array x, System.Array y, int len) {
+            if (x.Length < len || y.Length < len) {
+                // Check partial equality as normal
+                if (x.Length != y.Length) {
+                    return false;
+                } else {
+                    len = x.Length;
+                }
+            }
+
+            // Simple array compare
+            for (var i = 0; i < len; i++) {
+                if (!x.GetValue(i).Equals(y.GetValue(i))) return false;
+            }
+            return true;
+        }
+    }
+}
