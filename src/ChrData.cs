@@ -85,14 +85,14 @@ namespace JGChrData {
         // Accessors for character traits
         public string Persona {
             get {
-                string[] stls = { "ŠÃ", "‰ä", "\u008F¨", "‰õ", "\u008Fƒ", "ˆÃ", "”P", "™R", "ŠÉ", "‰°", "–}", "\u008Dr", "Šy", "—¥", "àÎ", "\u0090Ã", "‰¸", "•\u0090", "Žo", "\u008Dc", "—í", "“î", "‘u", "‰s", "‹\u00A0", "—â" };
+                string[] stls = { "甘", "我", "妾", "快", "純", "暗", "捻", "儚", "緩", "臆", "凡", "荒", "楽", "律", "猥", "静", "穏", "武", "姉", "皇", "麗", "軟", "爽", "鋭", "侠", "冷" };
                 LoadData();
                 return stls[chrData[0]];
             }
         }
         public string Bust {
             get {
-                string[] stls = { "•n“û", "•\u0081“û", "‹\u0090“û" };
+                string[] stls = { "貧乳", "普乳", "巨乳" };
                 LoadData();
                 return stls[chrData[3]];
             }
@@ -101,15 +101,15 @@ namespace JGChrData {
             get {
                 string ret = "";
                 LoadData();
-                if (chrData[7] != 0) ret += "”ñ";
-                ret += sex == 0 ? "“¶’å" : "\u008Fˆ\u008F—";
+                if (chrData[7] != 0) ret += "非";
+                ret += sex == 0 ? "童貞" : "処女";
                 return ret;
             }
         }
 
         public string Club {
             get {
-                string[] stls = { "–ì‹…•”", "Œ•“¹•”", "\u0090…‰j•”", "—¤\u008Fã•”", "ƒoƒŒ\u0081[•”", "ƒeƒjƒX•”" };
+                string[] stls = { "野球部", "剣道部", "水泳部", "陸上部", "バレー部", "テニス部" };
                 LoadData();
                 return stls[chrData[8]];
             }
@@ -117,7 +117,7 @@ namespace JGChrData {
 
         public string Target {
             get {
-                string[] stls = { "ˆÙ\u0090«ˆ¤", "“¯\u0090«ˆ¤", "—¼\u0090«ˆ¤" };
+                string[] stls = { "異性愛", "同性愛", "両性愛" };
                 LoadData();
                 return stls[chrData[49]];
             }
@@ -125,7 +125,7 @@ namespace JGChrData {
 
         public string Offense {
             get {
-                string[] ictl = { "‘e––", "”÷–\u00AD", "\u0090l•À", "–¼Ší", "‹É\u008Fã" };
+                string[] ictl = { "粗末", "微妙", "人並", "名器", "極上" };
                 LoadData();
                 return ictl[chrData[51]];
             }
@@ -133,7 +133,7 @@ namespace JGChrData {
 
         public string Defense {
             get {
-                string[] dctl = { "•sŠ´", "“ÝŠ´", "\u0090l•À", "—ÇŠ´", "•qŠ´" };
+                string[] dctl = { "不感", "鈍感", "人並", "良感", "敏感" };
                 LoadData();
                 return dctl[chrData[50]];
             }
@@ -141,7 +141,7 @@ namespace JGChrData {
 
         public string Initiative {
             get {
-                string[] imtl = { "‹\u009DŠy", "Š½Šy", "•½‹Ï", "•òŽd", "Œ£\u0090g" };
+                string[] imtl = { "享楽", "歓楽", "平均", "奉仕", "献身" };
                 LoadData();
                 return imtl[chrData[52]];
             }
@@ -149,21 +149,21 @@ namespace JGChrData {
 
         public string Chasity {
             get {
-                string[] s = { "’á‚¢", "’á‚ß", "•\u0081’Ê", "\u008D‚‚ß", "\u008D‚‚¢" };
+                string[] s = { "低い", "低め", "普通", "高め", "高い" };
                 LoadData();
                 return s[chrData[53]];
             }
         }
         public string Sociability {
             get {
-                string[] s = { "’á‚¢", "’á‚ß", "•\u0081’Ê", "\u008D‚‚ß", "\u008D‚‚¢" };
+                string[] s = { "低い", "低め", "普通", "高め", "高い" };
                 LoadData();
                 return s[chrData[54]];
             }
         }
         public string Subcon {
             get {
-                string[] s = { "ƒ|ƒWƒeƒBƒu", "\u008FÆ‚ê‰®", "‚â‚«‚à‚¿", "“{‚è‚Á‚Û‚¢", "ƒlƒKƒeƒBƒu", "ƒ}ƒCƒy\u0081[ƒX", "ƒGƒbƒ`", "\u0090^–Ê–Ú", "—â\u0090Ã", "\u0090S‚ÌˆÅ" };
+                string[] s = { "ポジティブ", "照れ屋", "やきもち", "怒りっぽい", "ネガティブ", "マイペース", "エッチ", "真面目", "冷静", "心の闇" };
                 var slist = new List<string>();
                 LoadData();
                 for (int i = 0; i < s.Length; i++) {
@@ -244,7 +244,7 @@ namespace JGChrData {
             }
 
             if (!File.Exists(path)) { // Sanity check
-                throw new FileNotFoundException("‚»‚ñ‚Èƒtƒ@ƒCƒ‹‚È‚¢‚æ", path);
+                throw new FileNotFoundException("そんなファイルないよ", path);
             } else {
                 ftime = File.GetLastWriteTime(path);
             }
@@ -317,13 +317,13 @@ namespace JGChrData {
             // len - signature
             Array.Copy(src, pos, h, 0, 8);
             if (!ArrayEquals(h, new byte[]{0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 8)) {
-                throw new ApplicationException("ƒf\u0081[ƒ^‚¨‚©‚µ‚¢‚æ\u0081I");
+                throw new ApplicationException("データおかしいよ！");
             }
             pos += 8;
 
             while (pos < src.Length) {
                 if (src.Length - pos < 8) {
-                    throw new ApplicationException("ƒf\u0081[ƒ^‚¨‚©‚µ‚¢‚æ\u0081I");
+                    throw new ApplicationException("データおかしいよ！");
                 }
                 var len = src[pos] * 0x1000000 + src[pos + 1] * 0x010000 + src[pos + 2] * 0x0100 + src[pos + 3];
                 pos += 4;
@@ -331,7 +331,7 @@ namespace JGChrData {
                 // id - chunk type
                 Array.Copy(src, pos, id, 0, 4); pos += 4;
                 if (len < 0 || len > src.Length - pos - 4) {
-                    throw new ApplicationException("ƒf\u0081[ƒ^‚¨‚©‚µ‚¢‚æ\u0081I");
+                    throw new ApplicationException("データおかしいよ！");
                 }
                 // data - chunk data
                 pos += len;
