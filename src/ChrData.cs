@@ -296,18 +296,19 @@ namespace JGChrData {
             byte[] raw = new byte[len];
             byte[] enc = new byte[len];
             bool end = true;
+            int slen = len;
             for (int i = 0; i < len; i++) {
                 enc[i] = src[start + i];
                 if (end) {
                     raw[i] = (byte)(~src[start + i]);
                     if (raw[i] == 0) {
-                        len = i;
+                        slen = i;
                         end = false;
                     }
                 }
             }
 
-            result = (Encoding.GetEncoding(932)).GetString(raw, 0, len);
+            result = (Encoding.GetEncoding(932)).GetString(raw, 0, slen);
             return enc;
         }
 
