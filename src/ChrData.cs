@@ -30,12 +30,18 @@ namespace JGChrData {
         }
 
         public DateTime FTime {
-            get { return ftime; }
+            get {
+                LoadData();
+                return ftime;
+            }
         }
 
         public byte Sex {
-            get { return sex; }
-            set { sex = value; }
+            get {
+                LoadData();
+                return sex;
+            }
+            set { LoadData(); sex = value; }
         }
 
         public string LName {
@@ -43,7 +49,7 @@ namespace JGChrData {
                 LoadData();
                 return lname;
             }
-            set { lname = value; }
+            set { LoadData(); lname = value; }
         }
 
         public string FName {
@@ -51,7 +57,7 @@ namespace JGChrData {
                 LoadData();
                 return fname;
             }
-            set { fname = value; }
+            set { LoadData(); fname = value; }
         }
 
         public string FullName {
@@ -187,6 +193,7 @@ namespace JGChrData {
         /// Direct access to character data
         /// </summary>
         public void SetData(ushort index, byte value) {
+            LoadData();
             chrData[index] = value;
         }
 
@@ -194,6 +201,7 @@ namespace JGChrData {
         /// Writes modified data to existing file
         /// </summary>
         public bool Save() {
+            LoadData();
             byte[] result = new byte[mainPng.Length
                             + header.Length
                             + 1 // sex

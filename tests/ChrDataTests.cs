@@ -34,11 +34,11 @@ namespace JGChrData.Tests {
         [Fact]
         public void ReadsSampleCard() {
             var chr = new ChrData(path);
+            Assert.Equal(1, chr.Sex);
+            Assert.Equal(File.GetLastWriteTime(path), new ChrData(path).FTime);
             Assert.Equal("山田", chr.LName);
             Assert.Equal("花子", chr.FName);
             Assert.Equal("山田花子", chr.FullName);
-            Assert.Equal(1, chr.Sex);
-            Assert.Equal(File.GetLastWriteTime(path), chr.FTime);
             Assert.Equal(sample.Take(chr.MainPng.Length), chr.MainPng);
             Assert.Equal(sample.Skip(sample.Length - 4 - chr.SubPng.Length).Take(chr.SubPng.Length), chr.SubPng);
             Assert.Equal(sample.Take(8), chr.SubPng.Take(8));
@@ -67,20 +67,23 @@ namespace JGChrData.Tests {
             Assert.Equal("高い", chr.Chasity);
             Assert.Equal("低め", chr.Sociability);
             Assert.Equal("ポジティブ/エッチ", chr.Subcon);
+            chr = new ChrData(path);
             chr.SetData(7, 1);
             Assert.Equal("非処女", chr.Virgin);
             chr.Sex = 0;
             Assert.Equal("非童貞", chr.Virgin);
+            chr = new ChrData(path);
+            chr.Sex = 0;
+            Assert.Equal("童貞", chr.Virgin);
         }
 
         [Fact]
         public void SaveKeepsNumberedBackups() {
             var chr = new ChrData(path);
-            Assert.Equal("山田", chr.LName);
-            chr.SetData(0, 3);
             chr.LName = "佐藤";
             chr.FName = "太郎";
             chr.Sex = 0;
+            chr.SetData(0, 3);
             Assert.True(chr.Save());
             Assert.Equal(sample, File.ReadAllBytes(path + ".000"));
 
@@ -95,8 +98,13 @@ namespace JGChrData.Tests {
             Assert.Equal(chr.SubPng, saved.SubPng);
 
             var first = File.ReadAllBytes(path);
-            Assert.True(saved.Save());
+            Assert.True(new ChrData(path).Save());
+            Assert.Equal(first, File.ReadAllBytes(path));
             Assert.Equal(first, File.ReadAllBytes(path + ".001"));
+
+            chr = new ChrData(path);
+            chr.FName = "花子";
+            Assert.Equal("佐藤花子", chr.FullName);
         }
 
         [Fact]
