@@ -236,7 +236,7 @@ namespace JGChrData {
 
             try {
                 File.WriteAllBytes(path, result);
-            } catch (Exception ex) {
+            } catch (Exception) {
                 return false;
             }
             return true;
