@@ -91,16 +91,16 @@ namespace JGChrData {
         // Accessors for character traits
         public string Persona {
             get {
-                string[] stls = { "甘", "我", "妾", "快", "純", "暗", "捻", "儚", "緩", "臆", "凡", "荒", "楽", "律", "猥", "静", "穏", "武", "姉", "皇", "麗", "軟", "爽", "鋭", "侠", "冷" };
+                string[] labels = { "甘", "我", "妾", "快", "純", "暗", "捻", "儚", "緩", "臆", "凡", "荒", "楽", "律", "猥", "静", "穏", "武", "姉", "皇", "麗", "軟", "爽", "鋭", "侠", "冷" };
                 LoadData();
-                return stls[chrData[0]];
+                return labels[chrData[0]];
             }
         }
         public string Bust {
             get {
-                string[] stls = { "貧乳", "普乳", "巨乳" };
+                string[] labels = { "貧乳", "普乳", "巨乳" };
                 LoadData();
-                return stls[chrData[3]];
+                return labels[chrData[3]];
             }
         }
         public string Virgin {
@@ -115,66 +115,66 @@ namespace JGChrData {
 
         public string Club {
             get {
-                string[] stls = { "野球部", "剣道部", "水泳部", "陸上部", "バレー部", "テニス部" };
+                string[] labels = { "野球部", "剣道部", "水泳部", "陸上部", "バレー部", "テニス部" };
                 LoadData();
-                return stls[chrData[8]];
+                return labels[chrData[8]];
             }
         }
 
         public string Target {
             get {
-                string[] stls = { "異性愛", "同性愛", "両性愛" };
+                string[] labels = { "異性愛", "同性愛", "両性愛" };
                 LoadData();
-                return stls[chrData[49]];
+                return labels[chrData[49]];
             }
         }
 
         public string Offense {
             get {
-                string[] ictl = { "粗末", "微妙", "人並", "名器", "極上" };
+                string[] labels = { "粗末", "微妙", "人並", "名器", "極上" };
                 LoadData();
-                return ictl[chrData[51]];
+                return labels[chrData[51]];
             }
         }
 
         public string Defense {
             get {
-                string[] dctl = { "不感", "鈍感", "人並", "良感", "敏感" };
+                string[] labels = { "不感", "鈍感", "人並", "良感", "敏感" };
                 LoadData();
-                return dctl[chrData[50]];
+                return labels[chrData[50]];
             }
         }
 
         public string Initiative {
             get {
-                string[] imtl = { "享楽", "歓楽", "平均", "奉仕", "献身" };
+                string[] labels = { "享楽", "歓楽", "平均", "奉仕", "献身" };
                 LoadData();
-                return imtl[chrData[52]];
+                return labels[chrData[52]];
             }
         }
 
         public string Chasity {
             get {
-                string[] s = { "低い", "低め", "普通", "高め", "高い" };
+                string[] labels = { "低い", "低め", "普通", "高め", "高い" };
                 LoadData();
-                return s[chrData[53]];
+                return labels[chrData[53]];
             }
         }
         public string Sociability {
             get {
-                string[] s = { "低い", "低め", "普通", "高め", "高い" };
+                string[] labels = { "低い", "低め", "普通", "高め", "高い" };
                 LoadData();
-                return s[chrData[54]];
+                return labels[chrData[54]];
             }
         }
         public string Subcon {
             get {
-                string[] s = { "ポジティブ", "照れ屋", "やきもち", "怒りっぽい", "ネガティブ", "マイペース", "エッチ", "真面目", "冷静", "心の闇" };
+                string[] labels = { "ポジティブ", "照れ屋", "やきもち", "怒りっぽい", "ネガティブ", "マイペース", "エッチ", "真面目", "冷静", "心の闇" };
                 var slist = new List<string>();
                 LoadData();
-                for (int i = 0; i < s.Length; i++) {
+                for (int i = 0; i < labels.Length; i++) {
                     if (chrData[55 + i] != 0) {
-                        slist.Add(s[i]);
+                        slist.Add(labels[i]);
                     }
                 }
                 return String.Join("/", slist.ToArray());
