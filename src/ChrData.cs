@@ -301,22 +301,22 @@ namespace JGChrData {
         }
 
         private static byte[] DecryptString(byte[] src, int start, int len, out string result) {
-            byte[] raw = new byte[len];
+            byte[] unenc = new byte[len];
             byte[] enc = new byte[len];
-            bool end = true;
+            bool beforeEnd = true;
             int slen = len;
             for (int i = 0; i < len; i++) {
                 enc[i] = src[start + i];
-                if (end) {
-                    raw[i] = (byte)(~src[start + i]);
-                    if (raw[i] == 0) {
+                if (beforeEnd) {
+                    unenc[i] = (byte)(~src[start + i]);
+                    if (unenc[i] == 0) {
                         slen = i;
-                        end = false;
+                        beforeEnd = false;
                     }
                 }
             }
 
-            result = (Encoding.GetEncoding(932)).GetString(raw, 0, slen);
+            result = (Encoding.GetEncoding(932)).GetString(unenc, 0, slen);
             return enc;
         }
 
