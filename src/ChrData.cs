@@ -246,7 +246,7 @@ namespace JGChrData {
         /// Load and parse data file, if necessary. Sets flag to prevent subsequent loads.
         /// </summary>
         private void LoadData() {
-            if (read == true) {
+            if (read) {
                 // no-op
                 return;
             }
@@ -258,8 +258,7 @@ namespace JGChrData {
             }
             var all = File.ReadAllBytes(path);
 
-            int pos;
-            pos = ExtractPng(all, 0, out mainPng);
+            int pos = ExtractPng(all, 0, out mainPng);
             pos = ParseData(all, pos);
             pos = ExtractPng(all, pos, out subPng);
             tail = new byte[all.Length - pos];
@@ -272,9 +271,7 @@ namespace JGChrData {
         /// </summary>
         private int ParseData(byte[] src, int pos) {
             header = new byte[20];
-            Array.Copy(src, pos, header, 0, 20); pos += 20 - 4;
-
-            pos += 4;
+            Array.Copy(src, pos, header, 0, 20); pos += 20;
 
             sex = src[pos++];
 
@@ -316,7 +313,7 @@ namespace JGChrData {
                 }
             }
 
-            result = (Encoding.GetEncoding(932)).GetString(unenc, 0, slen);
+            result = Encoding.GetEncoding(932).GetString(unenc, 0, slen);
             return enc;
         }
 
